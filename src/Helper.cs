@@ -49,7 +49,6 @@ namespace Resto.Front.Api.MiviTor
       }
 
       var order = os.GetOrderById(orderId);
-
       decimal total = 0;
 
       foreach (var card in data.cards)
