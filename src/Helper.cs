@@ -43,12 +43,18 @@ namespace Resto.Front.Api.MiviTor
     {
       var data = MiviTor.OrderData.GetData(orderId);
 
-      if (data == null || paymentType == null || os.GetOrderById(orderId).Payments.Any(a => a.Type.Id == paymentType.Id))
+      if (data == null || paymentType == null)
       {
         return;
       }
 
       var order = os.GetOrderById(orderId);
+
+      if (order.Payments.Any(a => a.Type.Id == paymentType.Id))
+      {
+        return;
+      }
+
       decimal total = 0;
 
       foreach (var card in data.cards)
