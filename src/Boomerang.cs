@@ -19,7 +19,7 @@ namespace Resto.Front.Api.MiviTor
     {
       try
       {
-        WebClient client = new WebClient();
+        using WebClient client = new WebClient();
         string post_data = JsonConvert.SerializeObject(request);
         if (string.IsNullOrEmpty(server))
         {
@@ -57,7 +57,7 @@ namespace Resto.Front.Api.MiviTor
     {
       try
       {
-        WebClient client = new WebClient();
+        using WebClient client = new WebClient();
          
         if (string.IsNullOrEmpty(server))
         {
@@ -178,9 +178,10 @@ namespace Resto.Front.Api.MiviTor
           {
             method = "useReward";
             result = Send(method, new { serialNumber = action.serial, count = action.spend_count }, out error);
+            // A failed redemption sends no credit, so its error reaches the checks below.
+            if (!string.IsNullOrEmpty(error) || JsonConvert.DeserializeObject<BaseResult>(result)?.error > 0) break;
           }
 
-          // When both calls run, only the second call's error and response reach the checks below.
           if (action.earn > 0)
           {
             method = "usePass";
@@ -192,6 +193,8 @@ namespace Resto.Front.Api.MiviTor
           if (action.withdraw)
           {
             result = Send(method, new { serialNumber = action.serial, action = "spendPoints", value = action.spend_count }, out error);
+            // A failed redemption sends no credit, so its error reaches the checks below.
+            if (!string.IsNullOrEmpty(error) || JsonConvert.DeserializeObject<BaseResult>(result)?.error > 0) break;
           }
 
           if (action.earn > 0)
@@ -231,8 +234,7 @@ namespace Resto.Front.Api.MiviTor
     }
 
     /// <summary>
-    /// Reverses a UsePass action. Which branch runs depends on withdraw, so only one step is ever
-    /// sent back, never both.
+    /// Reverses a UsePass action: the credit of earn, and for cashback the spent points too.
     /// </summary>
     public static void ReturnPass(CardActions action, out string error)
     {
@@ -242,8 +244,8 @@ namespace Resto.Front.Api.MiviTor
       switch (action.type)
       {
         case CardType.Shtamps:
-          // A stamp card that redeemed a reward gets nothing reversed here.
-          if (!action.withdraw)
+          // Redeemed rewards are not given back here, only the stamps of earn.
+          if (action.earn > 0)
           {
             result = Send(method, new { serialNumber = action.serial, sum = action.earn, status = "take" }, out error);
           }
@@ -252,10 +254,12 @@ namespace Resto.Front.Api.MiviTor
         case CardType.Cashback:
           if (action.withdraw == true)
           {
-            // Gives back the spent points. The earn credit is not reduced in this branch.
             result = Send(method, new { serialNumber = action.serial, action = "accruePoints", value = action.spend_count }, out error);
+            // When the points do not come back, the credit is not reduced either.
+            if (!string.IsNullOrEmpty(error) || JsonConvert.DeserializeObject<BaseResult>(result)?.error > 0) break;
           }
-          else
+
+          if (action.earn > 0)
           {
             result = Send(method, new { serialNumber = action.serial, action = "reduceTotalSpentSum", value = action.earn }, out error);
           }

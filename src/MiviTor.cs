@@ -259,12 +259,13 @@ namespace Resto.Front.Api.MiviTor
     }
 
     /// <summary>
-    /// When the host has no WPF Application, one is started on a dedicated STA thread.
-    /// OnExplicitShutdown keeps its dispatcher alive with no open windows.
+    /// When the host has no WPF Application, one is started on a dedicated STA thread, and only that one is shut
+    /// down at dispose. OnExplicitShutdown keeps its dispatcher alive with no open windows.
     /// </summary>
     private static void InitializeUiDispatcher()
     {
       if (Application.Current != null) return;
+      ownsUiDispatcher = true;
       using (var uiThreadStartedSignal = new ManualResetEvent(false))
       {
         var thread = new Thread(() =>
@@ -293,10 +294,11 @@ namespace Resto.Front.Api.MiviTor
 
     private static void ShutdownUiDispatcher()
     {
-      Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+      if (ownsUiDispatcher) Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
     }
 
     static TortetorPaymentProcessor discountPaymentProcessor;
+    static bool ownsUiDispatcher;
     readonly List<IDisposable> subscriptions;
 
     public void OnError(Exception error)
