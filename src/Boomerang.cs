@@ -179,7 +179,7 @@ namespace Resto.Front.Api.MiviTor
             method = "useReward";
             result = Send(method, new { serialNumber = action.serial, count = action.spend_count }, out error);
             // A failed redemption sends no credit, so its error reaches the checks below.
-            if (!string.IsNullOrEmpty(error) || JsonConvert.DeserializeObject<BaseResult>(result)?.error > 0) break;
+            if (Failed(result, error)) break;
           }
 
           if (action.earn > 0)
@@ -194,7 +194,7 @@ namespace Resto.Front.Api.MiviTor
           {
             result = Send(method, new { serialNumber = action.serial, action = "spendPoints", value = action.spend_count }, out error);
             // A failed redemption sends no credit, so its error reaches the checks below.
-            if (!string.IsNullOrEmpty(error) || JsonConvert.DeserializeObject<BaseResult>(result)?.error > 0) break;
+            if (Failed(result, error)) break;
           }
 
           if (action.earn > 0)
@@ -234,6 +234,11 @@ namespace Resto.Front.Api.MiviTor
     }
 
     /// <summary>
+    /// True when a step failed, in the call or in the service's answer, so the step after it is not sent.
+    /// </summary>
+    static bool Failed(string result, string error) => !string.IsNullOrEmpty(error) || JsonConvert.DeserializeObject<BaseResult>(result)?.error > 0;
+
+    /// <summary>
     /// Reverses a UsePass action: the credit of earn, and for cashback the spent points too.
     /// </summary>
     public static void ReturnPass(CardActions action, out string error)
@@ -256,7 +261,7 @@ namespace Resto.Front.Api.MiviTor
           {
             result = Send(method, new { serialNumber = action.serial, action = "accruePoints", value = action.spend_count }, out error);
             // When the points do not come back, the credit is not reduced either.
-            if (!string.IsNullOrEmpty(error) || JsonConvert.DeserializeObject<BaseResult>(result)?.error > 0) break;
+            if (Failed(result, error)) break;
           }
 
           if (action.earn > 0)
