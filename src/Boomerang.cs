@@ -257,7 +257,7 @@ namespace Resto.Front.Api.MiviTor
 
           break;
         case CardType.Cashback:
-          if (action.withdraw == true)
+          if (action.withdraw)
           {
             result = Send(method, new { serialNumber = action.serial, action = "accruePoints", value = action.spend_count }, out error);
             // When the points do not come back, the credit is not reduced either.
@@ -332,7 +332,7 @@ namespace Resto.Front.Api.MiviTor
           surname = client.Surname,
           name = client.Name,
           phone = client.Phone,
-          birthday = GetValue(client.Birthday),
+          birthday = FormatBirthday(client.Birthday),
           template = template
         }, out error);
 
@@ -360,11 +360,11 @@ namespace Resto.Front.Api.MiviTor
           return;
         }
 
-        var result_data2 = JsonConvert.DeserializeObject<BaseResult>(res);
+        var pass_data = JsonConvert.DeserializeObject<BaseResult>(res);
 
-        if (result_data2?.error > 0)
+        if (pass_data?.error > 0)
         {
-          error = "Error code: " + result_data2.error;
+          error = "Error code: " + pass_data.error;
           return;
         }
       }
@@ -375,7 +375,7 @@ namespace Resto.Front.Api.MiviTor
     /// unparseable input gives null, so registration goes ahead without a birthday instead of
     /// failing.
     /// </summary>
-    private static string GetValue(string birthday)
+    private static string FormatBirthday(string birthday)
     {
       try
       {
