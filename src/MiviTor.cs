@@ -32,7 +32,7 @@ namespace Resto.Front.Api.MiviTor
     /// constructor.
     /// </summary>
     public static IPaymentType DiscountType => PluginContext.Operations.GetActivePaymentTypes(discountPaymentProcessor.PaymentSystemKey).FirstOrDefault();
-    private CardButton card;
+    private CardButton cardButton;
 
     public MiviTor()
     {
@@ -42,7 +42,7 @@ namespace Resto.Front.Api.MiviTor
       // CardButton is a WPF control, so it has to be created on the UI thread.
       Application.Current.Dispatcher.Invoke(new Action(() =>
       {
-        card = new CardButton();
+        cardButton = new CardButton();
       }));
 
       subscriptions = new List<IDisposable>();
@@ -100,10 +100,10 @@ namespace Resto.Front.Api.MiviTor
       {
         // Runs for every closed order. The sum is 0 when the order has no loyalty payment. A null
         // DiscountType throws here and is caught and logged below.
-        var paymentType = PluginContext.Operations.GetOrderById(orderId).Payments.FirstOrDefault(a => a.Type.Id == DiscountType.Id);
-        var summ = paymentType?.Sum ?? 0;
+        var payment = PluginContext.Operations.GetOrderById(orderId).Payments.FirstOrDefault(a => a.Type.Id == DiscountType.Id);
+        var sum = payment?.Sum ?? 0;
 
-        if (!Helper.Payment(summ, orderId))
+        if (!Helper.Payment(sum, orderId))
         {
           Helper.Refund(orderId);
         }
@@ -122,7 +122,7 @@ namespace Resto.Front.Api.MiviTor
 
     public void Setup(IViewManager vm, IReceiptPrinter rp)
     {
-      var r = Boomerang.GetTemplates(out string error);
+      var templates = Boomerang.GetTemplates(out string error);
 
       if (!string.IsNullOrEmpty(error))
       {
@@ -137,23 +137,23 @@ namespace Resto.Front.Api.MiviTor
       // loop ends.
       while (true)
       {
-        var p = ViewManagerExtensions.ShowChooserPopup(vm, "Выберите шаблон для настройки", r, a => a.name);
+        var template = vm.ShowChooserPopup("Выберите шаблон для настройки", templates, a => a.name);
 
-        if (p == null)
+        if (template == null)
         {
           break;
         }
 
-        TemplateSetting setting = TemplateSettings.GetData().settings.ContainsKey(p.id) ? TemplateSettings.GetData().settings[p.id] : null;
+        TemplateSetting setting = TemplateSettings.GetData().settings.ContainsKey(template.id) ? TemplateSettings.GetData().settings[template.id] : null;
 
         if (setting == null)
         {
-          TemplateSettings.GetData().settings.Add(p.id, new TemplateSetting() 
+          TemplateSettings.GetData().settings.Add(template.id, new TemplateSetting() 
           {
             productCategories = new List<Guid>()
           });
 
-          setting = TemplateSettings.GetData().settings[p.id];
+          setting = TemplateSettings.GetData().settings[template.id];
         }
 
         if (vm.ShowYesNoPopup("Выберите", "Применять настройки для всех категорий?"))
@@ -168,13 +168,13 @@ namespace Resto.Front.Api.MiviTor
 
         // Type "0" asks for the stamp settings and type "1" for the write-off percent. A cancelled
         // dialog stores 0, and the int cast truncates, e.g. 99.9 becomes 99.
-        if (p.type == "0")
+        if (template.type == "0")
         {
           setting.min = (int)((vm.ShowInputDialog("Введите сумму продажи для начисления штампа", InputDialogTypes.Number) as NumberInputDialogResult)?.Number ?? 0);
           setting.count = (int)((vm.ShowInputDialog("Введите максимальное количество штампов на один заказ", InputDialogTypes.Number) as NumberInputDialogResult)?.Number ?? 0);
           setting.discount = (int)((vm.ShowInputDialog("Введите максимальную сумму скидки за одну награду", InputDialogTypes.Number) as NumberInputDialogResult)?.Number ?? 0);
         }
-        if (p.type == "1")
+        if (template.type == "1")
         {
           setting.percent = (int)((vm.ShowInputDialog("Введите максимальный процент списания", InputDialogTypes.Number) as NumberInputDialogResult)?.Number ?? 0);
         }
@@ -196,11 +196,11 @@ namespace Resto.Front.Api.MiviTor
           {
               if (screen.Name.Value == "CashRegistration")
               {
-                card.ShowOpen(screen);
+                cardButton.ShowOpen(screen);
               }
               else
               {
-                card.ShowAdd(screen);
+                cardButton.ShowAdd(screen);
               }
           }
           catch (Exception ex)
@@ -223,20 +223,20 @@ namespace Resto.Front.Api.MiviTor
     {
       while (true)
       {
-        var c = ViewManagerExtensions.ShowChooserPopup(vm, "Выберите категории, которые будут применяться в данном шаблоне", categories, a => productCategories.Contains(a.Id) ? a.Name + " ✔" : a.Name);
+        var category = vm.ShowChooserPopup("Выберите категории, которые будут применяться в данном шаблоне", categories, a => productCategories.Contains(a.Id) ? a.Name + " ✔" : a.Name);
 
-        if (c == null)
+        if (category == null)
         {
           return productCategories;
         }
 
-        if (productCategories.Contains(c.Id))
+        if (productCategories.Contains(category.Id))
         {
-          productCategories.Remove(c.Id);
+          productCategories.Remove(category.Id);
         }
         else
         {
-          productCategories.Add(c.Id);
+          productCategories.Add(category.Id);
         }
       }
     }
